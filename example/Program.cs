@@ -68,14 +68,15 @@ namespace Example
             PrintInspectTexts(buildings);
 
             Step("The hive's insects get hungry and tired; the next need check fills them again");
-            foreach (Pawn insect in HiveInsects(map))
+            Pawn[] insects = HiveInsects(map);
+            foreach (Pawn insect in insects)
             {
                 insect.needs.food.CurLevel = 0.1f;
                 insect.needs.TryGetNeed(NeedDefOf.Rest).CurLevel = 0.1f;
             }
 
             Tick(500);
-            Console.WriteLine("lowest food: " + HiveInsects(map).Min(p => p.needs.food.CurLevel) + ", lowest rest: " + HiveInsects(map).Min(p => p.needs.TryGetNeed(NeedDefOf.Rest).CurLevel));
+            Console.WriteLine("lowest food: " + insects.Min(p => p.needs.food.CurLevel) + ", lowest rest: " + insects.Min(p => p.needs.TryGetNeed(NeedDefOf.Rest).CurLevel));
 
             Step("Save each building, destroy it, load it into a new building and tick again");
             for (int i = 0; i < buildings.Length; i++)
@@ -137,8 +138,9 @@ namespace Example
         private static void PrintPawns(Map map)
         {
             Pawn[] pawns = map.things.OfType<Pawn>().Where(p => !p.Dead).ToArray();
-            Console.WriteLine("pawns: " + pawns.Length + ", of them hive insects: " + HiveInsects(map).Length +
-                ", with combat power " + HiveInsects(map).Sum(p => p.kindDef.combatPower) +
+            Pawn[] insects = HiveInsects(map);
+            Console.WriteLine("pawns: " + pawns.Length + ", of them hive insects: " + insects.Length +
+                ", with combat power " + insects.Sum(p => p.kindDef.combatPower) +
                 ", with no needs: " + pawns.Count(p => !p.needs.AllNeeds.Any()) +
                 ", in a mental state: " + pawns.Count(p => p.mindState.mentalStateHandler.CurStateName != null) +
                 ", on fogged or impassable cells: " + pawns.Count(p => !p.Position.Standable(map) || p.Position.Fogged(map)));
