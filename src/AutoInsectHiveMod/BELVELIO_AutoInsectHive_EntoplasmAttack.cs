@@ -662,7 +662,7 @@ namespace AutoInsectHiveMod
             {
                 defaultLabel = "立即孵化虫族",
                 defaultDesc = "强制这个虫巢将配额生成的虫族伺服机传送到虫巢周围。",
-                icon = ContentFinder<UnityEngine.Texture2D>.Get(
+                icon = ContentFinder<Texture2D>.Get(
                     "UI/Designators/ReleaseAnimals"),
                 action = delegate ()
                 {
@@ -674,7 +674,7 @@ namespace AutoInsectHiveMod
             {
                 defaultLabel = "让虫族护巢战斗",
                 defaultDesc = "把相关虫族转变为屏蔽了精神暴走的虫族伺服机，并让它们主动攻击靠近的敌对派系。",
-                icon = ContentFinder<UnityEngine.Texture2D>.Get(
+                icon = ContentFinder<Texture2D>.Get(
                     "UI/Designators/Attack"),
                 action = delegate ()
                 {
@@ -686,7 +686,7 @@ namespace AutoInsectHiveMod
             {
                 defaultLabel = "立即生产虫胶",
                 defaultDesc = "立刻生成一批虫胶。",
-                icon = ContentFinder<UnityEngine.Texture2D>.Get(
+                icon = ContentFinder<Texture2D>.Get(
                     "UI/Designators/Harvest"),
                 action = delegate ()
                 {
